@@ -620,7 +620,7 @@ namespace DorveNia
                         // Each resource name must resolve to a path inside the game folder. A name
                         // with ".." that leads outside stops the whole step with IOException
                         // before anything is written there.
-                        if (!target.StartsWith(client.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("bad resource path " + r.Value);
+                        if (!target.StartsWith(client.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("bad resource path " + r.Value);
                         byte[] bytes = Res(r.Key);
                         // Files that already match are skipped, so a rerun only rewrites what
                         // differs.

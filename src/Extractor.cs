@@ -143,7 +143,7 @@ namespace DorveNia
             for (int depth = 1; depth <= 3; depth++) {
                 string hit = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(
                     Directory.GetDirectories(root, "*", SearchOption.AllDirectories),
-                    d => d.Substring(root.Length).Count(c => c == '\\') == depth), Engine.IsClient);
+                    d => d.Substring(root.Length).Count(c => c == Path.DirectorySeparatorChar) == depth), Engine.IsClient);
                 if (hit != null) return hit;
             }
             return null;

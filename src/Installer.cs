@@ -312,8 +312,8 @@ namespace DorveNia
                 return;
             }
             // Deletion is only offered for a folder that still holds the game, passes the same
-            // install-folder rules and is not a drive root (at least one backslash).
-            if (!Engine.IsClient(folder) || BadFolderReason(folder) != null || Path.GetFullPath(folder).TrimEnd('\\').Count(c => c == '\\') < 1)
+            // install-folder rules and is not a drive root (at least one path separator).
+            if (!Engine.IsClient(folder) || BadFolderReason(folder) != null || Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar).Count(c => c == Path.DirectorySeparatorChar) < 1)
             {
                 Log("(game folder " + folder + " left as it is - it does not look like the game folder any more)");
                 return;

@@ -361,7 +361,7 @@ namespace DorveNia
                 FileLog.Write("RESULT: OK");
                 return 0;
             }
-            catch (OperationCanceledException) { FileLog.Write("RESULT: cancelled - " + Installer.Resumable); return 3; }
+            catch (OperationCanceledException) { FileLog.Write("RESULT: cancelled - " + Installer.PausedText); return 3; }
             catch (PlainError e) { FileLog.Write("STOPPED: " + e.Message.Replace("\r\n", " / ")); FileLog.Write("RESULT: FAILED"); return 1; }
             catch (Exception e) { FileLog.Write("STOPPED (unexpected): " + e); FileLog.Write("RESULT: FAILED"); return 1; }
         }
