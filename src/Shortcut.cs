@@ -23,7 +23,7 @@ namespace DorveNia
                 w.Write(new byte[24]);                   // creation, access and write times
                 w.Write(0); w.Write(0);                  // file size, icon index
                 w.Write(1);                              // show normally
-                w.Write(new byte[10]);                   // hot key and reserved
+                w.Write(new byte[12]);                   // hot key and reserved
                 // the link info: a volume entry and the target's local path (ANSI and Unicode)
                 byte[] ansi = Encoding.Default.GetBytes(target + "\0"), uni = Encoding.Unicode.GetBytes(target + "\0");
                 const int head = 0x24, volume = 0x11;
