@@ -7,8 +7,8 @@
 set -eu
 top=$(cd "$(dirname "$0")" && pwd)
 s=${SCRATCH:-/tmp/lanvetro-try}
-dotnet build "$top/src/LanveTro-Installer.csproj" -nologo -v q >/dev/null
-dotnet build "$top/stubs/Server/Server.csproj" -nologo -v q >/dev/null
+dotnet build "$top/src/LanveTro-Installer.csproj" -nologo -v q -clp:NoSummary
+dotnet build "$top/stubs/Server/Server.csproj" -nologo -v q -clp:NoSummary
 mkdir -p "$s/lad" "$s/desktop" "$s/roots" "$s/games"
 [ -f "$s/hosts" ] || printf '127.0.0.1 localhost\r\n' > "$s/hosts"
 rm -f "$s/serveraddr-pub.xml"
