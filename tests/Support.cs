@@ -28,7 +28,6 @@ namespace DorveNia.Tests
             server = Process.Start(new ProcessStartInfo("mono", Scratch.Quote(exe, "18080", Folder, SignedIp, PubKeyFile)) { UseShellExecute = false, RedirectStandardOutput = true });
             server.BeginOutputReadLine();
             for (int i = 0; i < 100 && !File.Exists(PubKeyFile); i++) System.Threading.Thread.Sleep(100);
-            System.Threading.Thread.Sleep(300);
         }
 
         public void Dispose() { try { server.Kill(); } catch { } }

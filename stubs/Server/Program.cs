@@ -3,7 +3,7 @@
 //   - serves the files of a folder, with byte ranges (206 and Content-Range; 416 for a start past
 //     the end; 404 for a missing file);
 //   - serves /serveraddr.xml: the address given on the command line, signed (RSA, SHA-256) with a
-//     key pair made at start; the public key (RSA XML) is written to a file.
+//     key pair made at start; the public key (RSA XML) is written to a file once it listens.
 // Usage: StandInServer PORT FOLDER ADDRESS PUBKEY-FILE. It runs until Ctrl+C or kill (SIGTERM).
 using System;
 using System.IO;
@@ -20,15 +20,18 @@ static class StandInServer
         if (args.Length != 4) { Console.Error.WriteLine("usage: StandInServer PORT FOLDER ADDRESS PUBKEY-FILE"); return 2; }
         string folder = Path.GetFullPath(args[1]);
         byte[] addrXml;
+        string pubXml;
         using (var rsa = new RSACryptoServiceProvider(2048))
         {
             string sig = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(args[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
             addrXml = Encoding.UTF8.GetBytes("<serveraddr><address>" + args[2] + "</address><signature>" + sig + "</signature></serveraddr>");
-            File.WriteAllText(args[3], rsa.ToXmlString(false));
+            pubXml = rsa.ToXmlString(false);
         }
         var http = new HttpListener();
         http.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
         http.Start();
+        // written once the server listens, so that a caller can wait for this file
+        File.WriteAllText(args[3], pubXml);
         var stopped = new ManualResetEvent(false);
         Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
         Console.WriteLine("stand-in server on 127.0.0.1:" + args[0] + " serving " + folder);
