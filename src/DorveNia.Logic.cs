@@ -107,6 +107,8 @@ namespace DorveNia
                     while (m < parts.Count)
                     {
                         string t = Spine(parts[m]);
+                        // The next block's start mark ends the scan; that block is handled on its own.
+                        if (t.Trim().StartsWith(BeginStart)) break;
                         string lk = Key(t);
                         // A line counts as player-owned when it is not a comment, or when it
                         // carries the off mark; other comment lines are assumed to be part of the

@@ -397,7 +397,7 @@ namespace DorveNia
             if (SameFolder(src, dst) || dst.StartsWith(src + "\\", StringComparison.OrdinalIgnoreCase) || src.StartsWith(dst + "\\", StringComparison.OrdinalIgnoreCase))
                 throw new PlainError("The new folder must not be inside the game folder you copy (or the other way round). Choose another place.", true);
             string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            if (!P.Test && !string.IsNullOrEmpty(win) && dst.StartsWith(win, StringComparison.OrdinalIgnoreCase))
+            if (!P.Test && !string.IsNullOrEmpty(win) && (dst + "\\").StartsWith(win.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
                 throw new PlainError("Please choose a folder outside Windows, e.g. C:\\Games\\MxO Revived.", true);
             // Remembered so that a failed copy deletes the folder only when this call created it.
             bool createdNow = !Directory.Exists(dst);

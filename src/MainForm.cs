@@ -198,9 +198,11 @@ namespace DorveNia
             FormClosing += (s, e) =>
             {
                 // Closing while working asks first; answering No keeps the window open. A yes
-                // cancels the work, which then resumes on the next run.
+                // cancels the work, which then resumes on the next run. An undo cannot be
+                // cancelled, so the window stays open until it is done.
                 if (busy && !O.AutoUi)
                 {
+                    if (cts == null) { e.Cancel = true; return; }
                     if (MessageBox.Show(this, "Stop now? Nothing is lost: run the installer again (or click Continue) and it carries on where it stopped.",
                         "MxO Revived installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { e.Cancel = true; return; }
                     FileLog.Write("(window closed while busy)");

@@ -58,9 +58,9 @@ namespace DorveNia
             try { opt = Parse(args); paths = MakePaths(opt); }
             catch (Exception e)
             {
-                // With --auto there is no user to show a box to, so argument errors go to a file
-                // in the temp folder and the run returns 2.
-                if (args.Any(a => a.ToLowerInvariant() == "--auto")) { try { System.IO.File.AppendAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lanvetro-installer-args-error.txt"), e.Message + "\r\n"); } catch { } return 2; }
+                // With --auto (or /auto) there is no user to show a box to, so argument errors go
+                // to a file in the temp folder and the run returns 2.
+                if (args.Any(a => a.ToLowerInvariant() == "--auto" || a.ToLowerInvariant() == "/auto")) { try { System.IO.File.AppendAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lanvetro-installer-args-error.txt"), e.Message + "\r\n"); } catch { } return 2; }
                 MessageBox.Show(e.Message, Title, MessageBoxButtons.OK, MessageBoxIcon.Error); return 2;
             }
 

@@ -38,10 +38,12 @@ namespace DorveNia.Tests
             Assert.Equal(2, s.Run("--auto", "--bogus"));
             Assert.Equal(2, s.Run("--auto", "--test-size"));
             Assert.Equal(2, s.RunRaw("--auto", "--dir", s.Game));
+            Assert.Equal(2, s.Run("/AUTO", "--bogus"));
             string[] lines = File.ReadAllLines(file);
             Assert.Equal("Unknown option: --bogus", lines[0]);
             Assert.Equal("Missing value after --test-size", lines[1]);
             Assert.StartsWith("Test mode needs all of --test-hosts", lines[2]);
+            Assert.Equal("Unknown option: --bogus", lines[3]);
         }
     }
 

@@ -64,6 +64,9 @@ namespace DorveNia.Tests
         public void StripOfAnUnclosedBlockKeepsThePlayersLines()
         {
             Assert.Equal("Own = 2\r\n", UserOpts.Strip("# BEGIN MXO-REVIVED\r\n# ours\r\nAuthServerDNSName = \"x\"\r\nOwn = 2\r\n"));
+            // a whole block after the unclosed one: the player's comment and screen size after it stay
+            Assert.Equal("# mine\r\nScreenWidth = 1600\r\n", UserOpts.Strip("# BEGIN MXO-REVIVED\r\nAuthServerDNSName = \"x\"\r\n"
+                + string.Join("\r\n", UserOpts.BlockLines("1.2.3.4", ".x", false)) + "\r\n# mine\r\nScreenWidth = 1600\r\n"));
         }
 
         [Fact]
