@@ -80,7 +80,6 @@ namespace DorveNia
         {
             // Removes our block and the orphan end marks, and switches player
             // lines marked off back on.
-            const string Off = OffMark;
             var parts = Parts(raw);
             var kept = new List<string>();
             for (int i = 0; i < parts.Count; i++)
@@ -113,7 +112,7 @@ namespace DorveNia
                         // A line counts as player-owned when it is not a comment, or when it
                         // carries the off mark; other comment lines are assumed to be part of the
                         // block and are dropped.
-                        bool ours = !t.TrimStart().StartsWith("#") || t.StartsWith(Off);
+                        bool ours = !t.TrimStart().StartsWith("#") || t.StartsWith(OffMark);
                         // The scan stops at the first player-owned line that is not a server or
                         // screen key, so the player's own settings after the block survive.
                         if (ours && !(IsServerKey(lk) || IsScreenKey(lk))) break;
@@ -122,10 +121,10 @@ namespace DorveNia
                     i = m - 1;
                     continue;
                 }
-                if (p.Trim() == End) continue;   // orphan delimiter
+                if (p == End) continue;   // orphan delimiter
                 // Only lines that begin with the exact mark are restored, and only the mark is
                 // removed, so each line's original ending is kept.
-                if (spine.StartsWith(Off)) { kept.Add(parts[i].Substring(Off.Length)); continue; }
+                if (spine.StartsWith(OffMark)) { kept.Add(parts[i].Substring(OffMark.Length)); continue; }
                 kept.Add(parts[i]);
             }
             return string.Concat(kept);

@@ -21,8 +21,8 @@ namespace DorveNia
     {
         public SourceConfig Cfg;
         public string PartFile;
-        public Action<string> Log = new Action<string>(delegate { });
-        public Action<DownloadProgress> Progress = new Action<DownloadProgress>(delegate { });
+        public Action<string> Log = delegate { };
+        public Action<DownloadProgress> Progress = delegate { };
 
         // Failed attempts in a row (without progress) before a source is given up.
         public int MaxFailuresInARow = 12;

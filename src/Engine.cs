@@ -351,7 +351,7 @@ namespace DorveNia
         {
             try
             {
-                using (RegistryKey k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Rejacked\Rejacked Launcher\game"))
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Rejacked\Rejacked Launcher\game"))
                     return k == null ? null : k.GetValue("install_dir") as string;
             }
             catch { return null; }
@@ -921,8 +921,8 @@ namespace DorveNia
                 }
                 catch (Exception e) { throw new PlainError("Could not remove the Start Menu icons (" + e.Message + "). Click Try again.", true); }
             // a folder copy made in-app is not removed; the buyer is told where it is
-            String copied = u.Get("CopiedFolder");
-            if (!String.IsNullOrEmpty(copied) && Directory.Exists(copied))
+            string copied = u.Get("CopiedFolder");
+            if (!string.IsNullOrEmpty(copied) && Directory.Exists(copied))
                 Log("NOTE  " + copied + " is the copy the setup made for MxO Revived (your original " +
                     u.Get("CopiedFrom") + " was never changed). Delete that folder yourself if you do not need it any more.");
             // the record is renamed, so no state file is left behind
@@ -1283,7 +1283,7 @@ namespace DorveNia
                 // The first pass checks at once. The second pass waits 2 s (300 ms in tests) to
                 // catch software that reverts the file shortly after the write. The loop runs
                 // exactly twice.
-                if (attempt == 1) System.Threading.Thread.Sleep(P.Test ? 300 : 2000);
+                if (attempt == 1) Thread.Sleep(P.Test ? 300 : 2000);
                 string now;
                 try { now = File.ReadAllText(h, enc); }
                 catch (Exception e) { throw new PlainError(AvText + "\r\n(" + e.Message + ")", true); }

@@ -11,8 +11,8 @@ namespace DorveNia
 {
     internal class Extractor
     {
-        public Action<string> Log = new Action<string>(delegate { });
-        public Action<int> Percent = new Action<int>(delegate { });
+        public Action<string> Log = delegate { };
+        public Action<int> Percent = delegate { };
 
         /// <summary>
         /// Unpacks into installDir\_unpacking, finds the folder holding the client, and moves its
@@ -141,9 +141,9 @@ namespace DorveNia
             if (Engine.IsClient(root)) return root;
             // look up to three folder levels down, the shallowest level first
             for (int depth = 1; depth <= 3; depth++) {
-                string hit = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(
-                    Directory.GetDirectories(root, "*", SearchOption.AllDirectories),
-                    d => d.Substring(root.Length).Count(c => c == Path.DirectorySeparatorChar) == depth), Engine.IsClient);
+                string hit = Directory.GetDirectories(root, "*", SearchOption.AllDirectories)
+                    .Where(d => d.Substring(root.Length).Count(c => c == Path.DirectorySeparatorChar) == depth)
+                    .FirstOrDefault(Engine.IsClient);
                 if (hit != null) return hit;
             }
             return null;

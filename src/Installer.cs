@@ -151,7 +151,7 @@ namespace DorveNia
                             // An empty source (total 0) shows 100% instead of dividing by zero.
                             // Cancellation is checked per copied item, so a cancel stops the copy
                             // between files.
-                            Progress("Copying the game:  " + (total == 0 ? 100 : done * 100 / total).ToString() + "%", total == 0 ? 1 : (double)done / total);
+                            Progress("Copying the game:  " + (total == 0 ? 100 : done * 100 / total) + "%", total == 0 ? 1 : (double)done / total);
                         });
                         StepChanged(2, "done");
                     }
@@ -244,7 +244,7 @@ namespace DorveNia
 
             Log("Unpacking the game into " + dir + " (a few minutes) ...");
             Progress("Unpacking the game ...", 0);
-            Extractor x = new Extractor { Log = delegate (string s) { Log(s); }, Percent = delegate (int pc) { Progress("Unpacking the game:  " + pc.ToString() + "%", pc / 100.0); } };
+            Extractor x = new Extractor { Log = delegate (string s) { Log(s); }, Percent = delegate (int pc) { Progress("Unpacking the game:  " + pc + "%", pc / 100.0); } };
             x.Run(part, dir, ct);
 
             if (keepDownload)

@@ -94,7 +94,7 @@ namespace DorveNia
             ClientSize = new Size(860, 640);
             BackColor = Bg;
             ForeColor = Green;
-            try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             Controls.Add(Lbl("MxO REVIVED", new Rectangle(28, 14, 600, 52), Mono(28, FontStyle.Bold), Green));
             Controls.Add(Lbl("Free fan server for The Matrix Online", new Rectangle(32, 64, 600, 26), F(12), Dim));

@@ -422,7 +422,7 @@ namespace DorveNia
             bool bom = data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF;
             // Only a UTF-8 BOM is detected. Without one the file is read in the system ANSI code
             // page, and Enc is kept so the write-back can use the same encoding.
-            var enc = bom ? (Encoding)new UTF8Encoding(true) : Encoding.Default;
+            var enc = bom ? new UTF8Encoding(true) : Encoding.Default;
             string raw = System.IO.File.ReadAllText(path, enc);
             var f = new FileText { Enc = enc, Raw = raw, EndsWithNl = raw.EndsWith("\n") };
             // Keeps the file's own line-break style; a file with no line break at all gets CRLF.
