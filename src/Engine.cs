@@ -1319,7 +1319,6 @@ namespace DorveNia
         // server is offline, so the address is pointed at the MxO Revived server.
         void StepSentinel(UndoInfo u, string client)
         {
-            const string originalUrl = "http://sentinel.lith.thematrixonline.net/";
             string path = Path.Combine(client, SentinelBox.RelFile);
             string recorded = u.Get("SentinelFile");
             // The game folder changed since the last run: the old folder's address is put back
@@ -1339,9 +1338,9 @@ namespace DorveNia
                 // another game version.
                 if (off < 0) { Log("NOTE  Newspaper boxes: the newspaper's address was not found in " + SentinelBox.RelFile + " (another game version?) - left as it is."); return; }
                 // an address that is neither the original nor ours belongs to someone else
-                if (cur != originalUrl && !SentinelBox.IsOurs(cur)) { Log("NOTE  Newspaper boxes: the newspaper's address in this game folder was changed by something else (" + cur + ") - left as it is."); return; }
+                if (cur != SentinelBox.Original && !SentinelBox.IsOurs(cur)) { Log("NOTE  Newspaper boxes: the newspaper's address in this game folder was changed by something else (" + cur + ") - left as it is."); return; }
                 // the Undo value: the current address, or the original one when ours is in place already
-                if (!u.Has("SentinelFile")) u.Set("SentinelOld", SentinelBox.IsOurs(cur) ? originalUrl : cur);
+                if (!u.Has("SentinelFile")) u.Set("SentinelOld", SentinelBox.IsOurs(cur) ? SentinelBox.Original : cur);
                 u.Set("SentinelFile", path);
                 if (cur == url) { Log("OK  Newspaper boxes in the city already open the MxO Revived Sentinel (" + url + ")."); return; }
                 FileAttributes a0 = File.GetAttributes(path);
@@ -1357,14 +1356,13 @@ namespace DorveNia
 
         void UndoSentinel(UndoInfo u, bool undo = true)
         {
-            const string originalUrl = "http://sentinel.lith.thematrixonline.net/";
             string f = u.Get("SentinelFile");
             if (string.IsNullOrEmpty(f)) return;
             string old = u.Get("SentinelOld");
             // The newspaper address is patched in place at a fixed offset, so the text written
             // back must have exactly the original's length. A missing record or one with another
             // length falls back to the original address.
-            if (string.IsNullOrEmpty(old) || old.Length != originalUrl.Length) old = originalUrl;
+            if (string.IsNullOrEmpty(old) || old.Length != SentinelBox.Original.Length) old = SentinelBox.Original;
             try
             {
                 if (!File.Exists(f)) { Log("OK  Newspaper boxes: " + f + " is gone - nothing to undo."); return; }

@@ -83,7 +83,7 @@ namespace DorveNia
             I.Progress = (t, f) => Ui(() => { status.Text = t; bar.Value = Math.Max(0, Math.Min(1000, (int)(f * 1000))); });
             I.StepChanged = (n, st) => Ui(() => SetStep(n, st));
 
-            Text = "MxO Revived installer" + (p.Test ? "  [TEST MODE - fake folders]" : "");
+            Text = Program.Title + (p.Test ? "  [TEST MODE - fake folders]" : "");
             SuspendLayout();
             AutoScaleDimensions = new SizeF(96, 96);
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -105,7 +105,7 @@ namespace DorveNia
                 new Rectangle(28, 6, 804, 56), F(12), Color.White);
             welcome.Controls.Add(wText);
             welcome.Controls.Add(Lbl("Install the game into this folder:", new Rectangle(28, 72, 600, 26), F(12, FontStyle.Bold), Green));
-            dirBox = new TextBox { Bounds = new Rectangle(28, 100, 640, 30), Font = F(12), BackColor = BoxBg, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Text = O.Dir ?? @"C:\Games\MxO Revived" };
+            dirBox = new TextBox { Bounds = new Rectangle(28, 100, 640, 30), Font = F(12), BackColor = BoxBg, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Text = O.Dir ?? Program.DefaultDir };
             browse = Btn("Change...", new Rectangle(680, 98, 152, 34), false);
             spaceLbl = Lbl("", new Rectangle(28, 134, 804, 24), F(10.5f), Dim);
             keep = new CheckBox { Text = "Keep the downloaded file after installing (1.3 GB - only useful to install again later)", Bounds = new Rectangle(28, 162, 804, 28), Font = F(10.5f), ForeColor = Dim, BackColor = Bg, Checked = O.KeepDownload };
@@ -150,7 +150,7 @@ namespace DorveNia
             signup = Btn("Next: create your account", new Rectangle(28, 270, 400, 64), true);
             play = Btn("Play", new Rectangle(444, 270, 200, 64), true);
             closeD = Btn("Close", new Rectangle(660, 278, 172, 48), false);
-            var av = Lbl("Antivirus: If Windows Security, AVG or another antivirus says \"mxorev.exe\" or \"matrix.exe\" is a threat or blocks it: that is the game itself.\r\nIt starts from a temporary copy (Temp\\LanveTro.0\\mxorev.exe in the game folder; older versions: %TEMP%\\MatrixOnline.0\\matrix.exe). Choose Allow / Restore,\r\nor add an exception for the game folder, then start the game again.".Replace("\r\n", " "), new Rectangle(28, 352, 804, 100), F(10), Warn);
+            var av = Lbl(("Antivirus: " + Common.AntivirusGameNote).Replace("\r\n", " "), new Rectangle(28, 352, 804, 100), F(10), Warn);
             done.Controls.AddRange(new Control[] { doneText, signup, play, closeD, av });
 
             // ---------------- footer ------------------------------------------
@@ -171,8 +171,8 @@ namespace DorveNia
             cancel.Click += (s, e) =>
             {
                 if (cts == null) return;
-                if (!O.AutoUi && MessageBox.Show(this, "Stop the installation now?\r\nNothing is lost: run the installer again (or click Continue) and it carries on where it stopped.",
-                    "MxO Revived installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+                if (!O.AutoUi && MessageBox.Show(this, "Stop the installation now?\r\n" + Installer.PausedText,
+                    Program.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
                 // The question box pumps messages, so the install can finish meanwhile and Go's
                 // finally clears cts; without this second check the Cancel call would hit null.
                 if (cts == null) return; // it finished while the question was up
@@ -191,7 +191,7 @@ namespace DorveNia
             };
             closeW.Click += (s, e) => Close();
             closeD.Click += (s, e) => Close();
-            signup.Click += (s, e) => OpenViaShell("https://signup.lanvetro.com", "sign-up page");
+            signup.Click += (s, e) => OpenViaShell(Common.SignupUrl, "sign-up page");
             play.Click += (s, e) => Play();
             about.LinkClicked += (s, e) => About();
             undoLink.LinkClicked += async (s, e) => { if (!busy) await RunUndo(); };
@@ -203,8 +203,8 @@ namespace DorveNia
                 if (busy && !O.AutoUi)
                 {
                     if (cts == null) { e.Cancel = true; return; }
-                    if (MessageBox.Show(this, "Stop now? Nothing is lost: run the installer again (or click Continue) and it carries on where it stopped.",
-                        "MxO Revived installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { e.Cancel = true; return; }
+                    if (MessageBox.Show(this, "Stop now? " + Installer.PausedText,
+                        Program.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { e.Cancel = true; return; }
                     FileLog.Write("(window closed while busy)");
                     if (cts != null) cts.Cancel();
                 }
@@ -306,7 +306,7 @@ namespace DorveNia
             else
             {
                 // 8 GB leaves room for the 1.3 GB download next to the 5.6 GB unpacked game.
-                bool enough = free >= 8L * 1024 * 1024 * 1024; // 8 GB
+                bool enough = free >= Installer.NeedBytes;
                 spaceLbl.Text = "Free space on drive " + Path.GetPathRoot(Path.GetFullPath(d)).TrimEnd('\\') + "  "
                                 + Installer.Gb(free) + (enough ? "  (about 8 GB needed - OK)" : "  - NOT ENOUGH: about 8 GB is needed. Free some space or choose another drive.");
                 spaceLbl.ForeColor = enough ? Dim : Warn;
@@ -344,7 +344,7 @@ namespace DorveNia
                 if (dir == null)
                 {
                     MessageBox.Show(this, "That folder does not have the game in it (launcher.exe and client.dll).\r\nPlease choose the game folder, or install a fresh copy with Install.",
-                        "MxO Revived installer", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        Program.Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
                 ShowExisting(dir);
@@ -404,14 +404,14 @@ namespace DorveNia
             if (existingDir == null)
             {
                 var bad = Installer.BadFolderReason(dir);
-                if (bad != null) { MessageBox.Show(this, bad, "MxO Revived installer", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                if (bad != null) { MessageBox.Show(this, bad, Program.Title, MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 // A folder is only questioned when it holds something other than a game or a
                 // leftover "_unpacking" entry, so resuming a stopped install into the same folder
                 // does not ask again. Automatic runs never ask.
                 if (!O.AutoUi && Directory.Exists(dir) && !Engine.IsClient(dir) &&
                     Directory.EnumerateFileSystemEntries(dir).Any(x => !x.EndsWith("_unpacking", StringComparison.OrdinalIgnoreCase)) &&
                     MessageBox.Show(this, "The folder " + dir + " already has other files in it.\r\nInstall the game there anyway?",
-                        "MxO Revived installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                        Program.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             }
             lastDir = dir; lastExisting = existingDir; lastKeep = keepIt;
             // ExitCode stays 1 until the install really completes, so closing the window midway
@@ -443,7 +443,7 @@ namespace DorveNia
             catch (OperationCanceledException ex)
             {
                 FileLog.Write("(cancelled: " + ex.GetType().Name + " " + ex.Message + " | " + (ex.StackTrace ?? "").Replace("\r\n", " / ") + ")");
-                Say(""); Say("Stopped. Nothing is lost: run the installer again (or click Continue) and it carries on where it stopped.");
+                Say(""); Say("Stopped. " + Installer.PausedText);
                 status.Text = "Stopped"; status.ForeColor = Warn;
                 // Exit code 3 marks a stop by the user, apart from 1 for any other failure and 0
                 // for success.
@@ -507,8 +507,8 @@ namespace DorveNia
                 // Posted so the done page is drawn before the runtime question appears over it.
                 BeginInvoke(new Action(() =>
                 {
-                    if (MessageBox.Show(this, Engine.DotnetQuestion, "MxO Revived installer", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.Yes)
-                        OpenViaShell("https://dotnet.microsoft.com/download/dotnet/10.0", "Microsoft .NET download page");
+                    if (MessageBox.Show(this, Engine.DotnetQuestion, Program.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.Yes)
+                        OpenViaShell(Engine.DotnetDownloadUrl, "Microsoft .NET download page");
                 }));
             }
         }
@@ -517,11 +517,11 @@ namespace DorveNia
         void OpenViaShell(string target, string what)
         {
             FileLog.Write("(open " + what + ": " + target + ")");
-            if (P.Test) { MessageBox.Show(this, "TEST MODE - would open: " + target, "MxO Revived installer"); return; }
+            if (P.Test) { MessageBox.Show(this, "TEST MODE - would open: " + target, Program.Title); return; }
             // Explorer is started by full path without shell execution; if that fails the shell
             // opens the target directly, and only a second failure is shown to the user.
             try { Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), "\"" + target + "\"") { UseShellExecute = false }); }
-            catch { try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); } catch (Exception ex) { MessageBox.Show(this, "Could not open " + target + " (" + ex.Message + ")", "MxO Revived installer"); } }
+            catch { try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); } catch (Exception ex) { MessageBox.Show(this, "Could not open " + target + " (" + ex.Message + ")", Program.Title); } }
         }
 
         void Play()
@@ -552,7 +552,7 @@ namespace DorveNia
         {
             if (busy) return;
             if (!O.AutoUi && !O.Undo && MessageBox.Show(this, "Take the MxO Revived setup off this PC?\r\n(The game will then no longer connect to MxO Revived.)",
-                "MxO Revived installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                Program.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             lastDir = null; lastExisting = null;
             busy = true;
             Show(work);
@@ -599,7 +599,7 @@ namespace DorveNia
             // Automatic runs cannot ask, so the DeleteGame option decides.
             if (O.AutoUi) return O.DeleteGame;
             return MessageBox.Show(this, "Also DELETE the game folder?\r\n\r\n" + dir + "\r\n\r\nThis removes the whole game (about 5.6 GB) and cannot be undone.\r\nClick No to keep the game.",
-                "MxO Revived installer", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+                Program.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
         }
     }
 }
