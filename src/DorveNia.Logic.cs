@@ -29,7 +29,7 @@ namespace DorveNia
         }
         public static bool HasBlock(string raw)
         {
-            return Parts(raw).Any(p => Spine(p).Trim().StartsWith(BeginStart));
+            return Parts(raw).Any(p => WithoutEnding(p).Trim().StartsWith(BeginStart));
         }
         public static List<string> BlockLines(string host, string marginSuffix, bool screen)
         {
@@ -71,7 +71,7 @@ namespace DorveNia
             return k != null && (k.Equals("ScreenWidth", StringComparison.OrdinalIgnoreCase) ||
                                  k.Equals("ScreenHeight", StringComparison.OrdinalIgnoreCase));
         }
-        private static string Spine(string part)
+        private static string WithoutEnding(string part)
         {
             return part.TrimEnd('\r', '\n');
         }
@@ -84,14 +84,14 @@ namespace DorveNia
             var kept = new List<string>();
             for (int i = 0; i < parts.Count; i++)
             {
-                string spine = Spine(parts[i]);
-                string p = spine.Trim();
+                string line = WithoutEnding(parts[i]);
+                string p = line.Trim();
                 if (p.StartsWith(BeginStart))
                 {
                     int end = -1;
                     for (int k = i + 1; k < parts.Count; k++)
                     {
-                        string t = Spine(parts[k]).Trim();
+                        string t = WithoutEnding(parts[k]).Trim();
                         if (t == End) { end = k; break; }
                         // A second start mark before any end mark means this block has no end of
                         // its own; it is then trimmed by the key scan below instead of swallowing
@@ -105,7 +105,7 @@ namespace DorveNia
                     int m = i + 1;
                     while (m < parts.Count)
                     {
-                        string t = Spine(parts[m]);
+                        string t = WithoutEnding(parts[m]);
                         // The next block's start mark ends the scan; that block is handled on its own.
                         if (t.Trim().StartsWith(BeginStart)) break;
                         string lk = Key(t);
@@ -124,7 +124,7 @@ namespace DorveNia
                 if (p == End) continue;   // orphan delimiter
                 // Only lines that begin with the exact mark are restored, and only the mark is
                 // removed, so each line's original ending is kept.
-                if (spine.StartsWith(OffMark)) { kept.Add(parts[i].Substring(OffMark.Length)); continue; }
+                if (line.StartsWith(OffMark)) { kept.Add(parts[i].Substring(OffMark.Length)); continue; }
                 kept.Add(parts[i]);
             }
             return string.Concat(kept);
@@ -132,7 +132,7 @@ namespace DorveNia
 
         public static bool HasOwnScreen(string playerText)
         {
-            return Parts(playerText).Any(p => IsScreenKey(Key(Spine(p))));
+            return Parts(playerText).Any(p => IsScreenKey(Key(WithoutEnding(p))));
         }
 
         public static string Apply(string playerText, string host, string marginSuffix,
@@ -144,7 +144,7 @@ namespace DorveNia
             {
                 // The mark goes in front of the whole line, ending included, so that Strip can
                 // restore the line byte for byte.
-                if (IsServerKey(Key(Spine(part)))) { kept.Add(OffMark + part); switchedOff++; continue; }
+                if (IsServerKey(Key(WithoutEnding(part)))) { kept.Add(OffMark + part); switchedOff++; continue; }
                 kept.Add(part);
             }
             // The start size is only added when the player has set no screen size.
@@ -161,7 +161,7 @@ namespace DorveNia
             bool inside = false;
             foreach (string part in Parts(raw))
             {
-                string l = Spine(part), t = l.Trim();
+                string l = WithoutEnding(part), t = l.Trim();
                 if (!inside) { if (t.StartsWith(BeginStart)) inside = true; continue; }
                 if (t == End) break;
                 if (string.Equals(Key(l), key, StringComparison.OrdinalIgnoreCase))
@@ -188,7 +188,7 @@ namespace DorveNia
         /// Code page 28591 is ISO-8859-1, which maps each byte 0 to 255 to one char, so reading and
         /// writing keeps every byte.
         /// </summary>
-        public static readonly Encoding Bytes1 = Encoding.GetEncoding(28591);
+        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         public static string RemoveExactLines(string raw, IList<string> lines)
         {
@@ -199,7 +199,7 @@ namespace DorveNia
                 {
                     // Only the last matching line is removed for each entry, so a duplicate entry
                     // in the list removes one more copy from the bottom up.
-                    if (Spine(parts[i]) == line) { parts.RemoveAt(i); break; }
+                    if (WithoutEnding(parts[i]) == line) { parts.RemoveAt(i); break; }
                 }
             }
             return string.Concat(parts);

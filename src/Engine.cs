@@ -326,7 +326,7 @@ namespace DorveNia
                     SameFolder(ReJackedFolder(), dir)) kinds.Add("ReJacked");
                 string so = Path.Combine(dir, "useropts.cfg");
                 if (File.Exists(Path.Combine(dir, StarterName)) ||
-                    (File.Exists(so) && UserOpts.HasBlock(File.ReadAllText(so, UserOpts.Bytes1)))) kinds.Add("MxO Revived");
+                    (File.Exists(so) && UserOpts.HasBlock(File.ReadAllText(so, UserOpts.Latin1)))) kinds.Add("MxO Revived");
                 if (File.Exists(Path.Combine(dir, "portable.txt"))) kinds.Add("self-contained");
             }
             catch { }
@@ -1095,7 +1095,7 @@ namespace DorveNia
                 if (!string.IsNullOrEmpty(oldPath) && !string.Equals(Path.GetFullPath(oldPath), Path.GetFullPath(f), StringComparison.OrdinalIgnoreCase))
                 { UndoUserOpts(u, false); u.Remove("UserOptsFile"); u.Remove("UserOptsCreated"); u.Remove("UserOptsNoFinalNewline"); u.Remove("UserOptsAdded"); u.Remove("UserOptsSeparator"); }
                 bool existed = File.Exists(f);
-                string old = existed ? File.ReadAllText(f, UserOpts.Bytes1) : "";
+                string old = existed ? File.ReadAllText(f, UserOpts.Latin1) : "";
                 // Stripping our block first makes the step idempotent: a rerun applies the block
                 // to the buyer's own lines only, never on top of a previous block.
                 string body = UserOpts.Strip(old); // MxO Revived lines out before the others are read
@@ -1103,8 +1103,8 @@ namespace DorveNia
                 if (u.Get("UserOptsAdded") != null)
                 {
                     // lines recorded by an earlier version are taken out again
-                    var pres = new List<string>(from s in u.Get("UserOptsAdded").Split('|') where s != "" select s);
-                    body = UserOpts.RemoveExactLines(body, pres);
+                    var recorded = new List<string>(from s in u.Get("UserOptsAdded").Split('|') where s != "" select s);
+                    body = UserOpts.RemoveExactLines(body, recorded);
                     // When an earlier version added a separator line, the body's trailing CRLF is
                     // that separator. It is cut off, and the file is recorded as having had no
                     // final newline, so Undo keeps the original ending.
@@ -1123,23 +1123,23 @@ namespace DorveNia
                     u.Set("UserOptsNoFinalNewline", body.Length > 0 && !body.EndsWith("\n") ? "1" : "0");
                 }
                 u.Set("UserOptsFile", f);
-                bool titleWasSet;
-                string want = UserOpts.Apply(body, ServerIp, MarginSuffix, out titleWasSet, out offLines);
+                bool screenAdded;
+                string want = UserOpts.Apply(body, ServerIp, MarginSuffix, out screenAdded, out offLines);
                 // When the computed text equals the file byte for byte, nothing is written. Reruns
                 // then do not touch the file's time stamp or attributes.
                 if (want == old) Log("OK  Game server addresses: useropts.cfg in the game folder was already set (" + ServerIp + ").");
                 else
                 {
                     if (existed) File.SetAttributes(f, File.GetAttributes(f) & ~FileAttributes.ReadOnly);
-                    File.WriteAllText(f, want, UserOpts.Bytes1);
+                    File.WriteAllText(f, want, UserOpts.Latin1);
                     // The file is read back in the same encoding and compared, so a write that was
                     // cut off or reverted fails here instead of being reported as done.
-                    if (File.ReadAllText(f, UserOpts.Bytes1) != want) throw new IOException("read-back differs");
+                    if (File.ReadAllText(f, UserOpts.Latin1) != want) throw new IOException("read-back differs");
                     Log("OK  The game now connects to MxO Revived: server addresses written to useropts.cfg in the game folder.");
                 }
                 Log("    (login + updates: " + ServerIp + ", world: <world name>" + MarginSuffix + "; launcher buttons: forum / sign-up site)");
                 if (offLines > 0) Log("    (" + offLines + " line(s) of your own for the same settings switched off with \"#MXO-REVIVED-OFF#\" - Undo switches them back on)");
-                Log(titleWasSet
+                Log(screenAdded
                     ? "OK  Screen size: the game starts at 1024x768 (change it in the game under Options > Video)."
                     : "OK  Screen size: useropts.cfg already has your own ScreenWidth/ScreenHeight - left as it is.");
             }
@@ -1155,7 +1155,7 @@ namespace DorveNia
             try
             {
                 if (!File.Exists(f)) { Log("OK  useropts.cfg is gone already - nothing to undo there."); return; }
-                string cur = File.ReadAllText(f, UserOpts.Bytes1);
+                string cur = File.ReadAllText(f, UserOpts.Latin1);
                 string body = UserOpts.Strip(cur);
                 bool noFinal = u.Get("UserOptsNoFinalNewline") == "1"; // the recorded end of the file before our block
                 // lines recorded by an earlier version are taken out too
@@ -1172,7 +1172,7 @@ namespace DorveNia
                 // The file is deleted only when this setup created it and nothing but whitespace
                 // is left. A file the buyer had before is rewritten, never deleted.
                 if (u.Get("UserOptsCreated") == "1" && body.Trim() == "") { File.Delete(f); Log("OK  useropts.cfg removed from " + Path.GetDirectoryName(f) + " (there was none before setup)."); }
-                else { File.WriteAllText(f, body, UserOpts.Bytes1); Log("OK  MxO Revived lines taken out of useropts.cfg in " + Path.GetDirectoryName(f) + " (your own lines are as before)."); }
+                else { File.WriteAllText(f, body, UserOpts.Latin1); Log("OK  MxO Revived lines taken out of useropts.cfg in " + Path.GetDirectoryName(f) + " (your own lines are as before)."); }
             }
             catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
             {
@@ -1195,18 +1195,18 @@ namespace DorveNia
                 if (!Hosts.HasBlock(cur)) { Log("OK  Windows hosts file: no MxO Revived lines in it (nothing to clean up)."); u.Remove("HostsBackup"); u.Remove("HostsWrittenSha"); return; }
                 // full restore only while the file still is exactly what the setup wrote AND its
                 // safety copy has no block either (the copy would otherwise bring it back)
-                string bak0 = u.Get("HostsBackup");
+                string recordedBak = u.Get("HostsBackup");
                 // A full restore is chosen only when the hosts file still hashes to what the setup
                 // last wrote and a safety copy from before that write exists. Any later edit by
                 // the buyer or another tool changes the hash, so only the MxO Revived block is cut
                 // out and those edits stay.
-                bool putBack = !string.IsNullOrEmpty(bak0) && File.Exists(bak0) && Sha(File.ReadAllBytes(h)) == u.Get("HostsWrittenSha");
+                bool putBack = !string.IsNullOrEmpty(recordedBak) && File.Exists(recordedBak) && Sha(File.ReadAllBytes(h)) == u.Get("HostsWrittenSha");
                 // The backup bytes are read before the new safety copy is made, so the copy kept
                 // for this run reflects the file as it is now, not the restored one.
-                byte[] b0 = putBack ? File.ReadAllBytes(bak0) : null;
+                byte[] beforeBytes = putBack ? File.ReadAllBytes(recordedBak) : null;
                 // A safety copy that still holds a block would bring the block straight back, so
                 // in that case the path falls back to cutting the block out of the current text.
-                if (putBack && Hosts.HasBlock(Hosts.Read(bak0))) putBack = false;
+                if (putBack && Hosts.HasBlock(Hosts.Read(recordedBak))) putBack = false;
                 string bak = h + ".lanvetro-bak-" + Stamp();
                 // The safety copy is made before any write. CopyBackup throws PlainError when it
                 // fails, so the hosts file is never changed without a copy of its current state on
@@ -1214,8 +1214,8 @@ namespace DorveNia
                 CopyBackup(h, bak);
                 if (putBack)
                 {
-                    WriteProtected(h, () => File.WriteAllBytes(h, b0));
-                    if (!File.ReadAllBytes(h).SequenceEqual(b0))
+                    WriteProtected(h, () => File.WriteAllBytes(h, beforeBytes));
+                    if (!File.ReadAllBytes(h).SequenceEqual(beforeBytes))
                     {
                         // The change did not stay (security software put the old text back, or the
                         // write was cut off). The safety copy of this run is put back before

@@ -27,10 +27,10 @@ namespace DorveNia
             string unpack = Path.Combine(installDir, "_unpacking"); // same drive as the game folder, then files are moved
             try {
                 Directory.CreateDirectory(tmp);
-                string su = Path.Combine(tmp, "7zr.exe");
+                string sevenZr = Path.Combine(tmp, "7zr.exe");
                 // Throws if the 7zr.exe resource is missing, because s would be null.
                 using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("7zr.exe"))
-                using (FileStream f = File.Create(su)) s.CopyTo(f);
+                using (FileStream f = File.Create(sevenZr)) s.CopyTo(f);
 
                 if (Directory.Exists(unpack)) { // a half-done unpack from a failed earlier try - delete it first
                     Log("(removing an unfinished earlier unpack)");
@@ -39,7 +39,7 @@ namespace DorveNia
                 Directory.CreateDirectory(unpack);
                 // -bsp1 sends progress percents to stdout, where they are parsed; -y answers yes
                 // to all prompts.
-                var si = new ProcessStartInfo(su) {
+                var si = new ProcessStartInfo(sevenZr) {
                     Arguments = "x -y -bsp1 -bso1 -bse2 -o\"" + unpack + "\" \"" + archive + "\"",
                     UseShellExecute = false,
                     CreateNoWindow = true,

@@ -52,7 +52,7 @@ namespace DorveNia
         public int ExitCode = 1;
 
         Panel welcome, work, done;
-        Label wText, spaceLbl, foundLbl, searching;
+        Label wText, spaceLbl, foundLbl, haveGameLbl;
         TextBox dirBox;
         Button browse, install, useExisting, pickExisting, findExisting;
         CheckBox keep;
@@ -112,7 +112,7 @@ namespace DorveNia
             install = Btn("Install", new Rectangle(28, 200, 380, 68), true);
             welcome.Controls.AddRange(new Control[] { dirBox, browse, spaceLbl, keep, install });
 
-            searching = Lbl("Already have the game?", new Rectangle(28, 296, 230, 26), F(11), Dim);
+            haveGameLbl = Lbl("Already have the game?", new Rectangle(28, 296, 230, 26), F(11), Dim);
             pickExisting = Btn("Choose its folder...", new Rectangle(262, 288, 250, 40), false);
             findExisting = Btn("Find it for me", new Rectangle(524, 288, 200, 40), false);
             foundLbl = Lbl("", new Rectangle(28, 336, 804, 80), F(11.5f), Color.White);
@@ -120,7 +120,7 @@ namespace DorveNia
             useExisting = Btn("Use my existing game", new Rectangle(28, 418, 380, 52), false);
             useExisting.Font = F(13, FontStyle.Bold);
             useExisting.Visible = false;
-            welcome.Controls.AddRange(new Control[] { searching, pickExisting, findExisting, foundLbl, useExisting });
+            welcome.Controls.AddRange(new Control[] { haveGameLbl, pickExisting, findExisting, foundLbl, useExisting });
 
             // ---------------- working -----------------------------------------
             work = new Panel { Bounds = new Rectangle(0, 100, 860, 490), BackColor = Bg, Visible = false };

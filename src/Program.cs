@@ -64,8 +64,8 @@ namespace DorveNia
                 MessageBox.Show(e.Message, Title, MessageBoxButtons.OK, MessageBoxIcon.Error); return 2;
             }
 
-            FileLog.File1 = paths.LogFile;
-            FileLog.File2 = opt.TestLog == null ? null : System.IO.Path.GetFullPath(opt.TestLog);
+            FileLog.LogFile = paths.LogFile;
+            FileLog.TestLogFile = opt.TestLog == null ? null : System.IO.Path.GetFullPath(opt.TestLog);
             FileLog.Write("=== LanveTro-Installer " + typeof(Program).Assembly.GetName().Version + (paths.Test ? " [TEST MODE]" : "") + " args: " + string.Join(" ", args));
 
             // Test mode works on scratch files only, so it skips the administrator check that the
@@ -326,14 +326,14 @@ namespace DorveNia
     static class FileLog
     {
         static readonly object L = new object();
-        public static string File1 = null, File2 = null;
+        public static string LogFile = null, TestLogFile = null;
         public static void Write(string line)
         {
             var text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + line + "\r\n";
             // The lock keeps lines from parallel steps whole. A write that fails is ignored, so
             // logging can never stop the install.
             lock (L)
-                foreach (var f in new[] { File1, File2 })
+                foreach (var f in new[] { LogFile, TestLogFile })
                     if (f != null) { try { System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(f)); System.IO.File.AppendAllText(f, text, Encoding.UTF8); } catch { } }
         }
     }
