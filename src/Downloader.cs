@@ -372,7 +372,7 @@ namespace DorveNia
                                        Uri.EscapeDataString(WebUtility.HtmlDecode(vl.Success ? vl.Groups[1].Value : "")));
             }
             if (q.Count == 0) return null;
-            return act + (act.Contains("?") ? "&" : "?") + string.Join("&", q.ToArray());
+            return act + (act.Contains("?") ? "&" : "?") + string.Join("&", q);
         }
 
         private static void CheckGooglePage(string body, int code)
